@@ -1,0 +1,36 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media.Animation;
+
+namespace BELRORIA
+{
+    public class WK_B_Pushed : UserControl, System.Windows.Markup.IComponentConnector
+    {
+        private bool _contentLoaded;
+
+        public WK_B_Pushed()
+        {
+            InitializeComponent();
+        }
+
+        [System.Diagnostics.DebuggerNonUserCode]
+        public void InitializeComponent()
+        {
+            if (_contentLoaded)
+            {
+                return;
+            }
+            _contentLoaded = true;
+            Uri resourceLocater = new Uri("/BELRORIA;component/keydesign/wk_b_pushed.xaml", System.UriKind.Relative);
+            Application.LoadComponent(this, resourceLocater);
+        }
+
+        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
+        [System.Diagnostics.DebuggerNonUserCode]
+        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
+        {
+            _contentLoaded = true;
+        }
+    }
+}

@@ -1,0 +1,36 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media.Animation;
+
+namespace BELRORIA
+{
+    public class WK_E_Normal : UserControl, System.Windows.Markup.IComponentConnector
+    {
+        private bool _contentLoaded;
+
+        public WK_E_Normal()
+        {
+            InitializeComponent();
+        }
+
+        [System.Diagnostics.DebuggerNonUserCode]
+        public void InitializeComponent()
+        {
+            if (_contentLoaded)
+            {
+                return;
+            }
+            _contentLoaded = true;
+            Uri resourceLocater = new Uri("/BELRORIA;component/keydesign/wk_e_normal.xaml", System.UriKind.Relative);
+            Application.LoadComponent(this, resourceLocater);
+        }
+
+        [System.Diagnostics.DebuggerNonUserCode]
+        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
+        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
+        {
+            _contentLoaded = true;
+        }
+    }
+}
