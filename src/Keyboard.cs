@@ -19,7 +19,7 @@ namespace BELRORIA
 		[DllImport("winmm.dll")]
 		private static extern int midiOutShortMsg(IntPtr hMidiOut, int dwMsg);
 
-		public delegate void MidiOutProc(IntPtr hmo, IntPtr hwnd, int dwIsntance, int dwParam1, int dwParam2);
+		public delegate void MidiOutProc(IntPtr hmo, IntPtr hwnd, int dwInstance, int dwParam1, int dwParam2);
 		[DllImport("winmm.dll")]
 		private static extern int midiOutOpen(out IntPtr lphmo, int uDeviceID, MidiOutProc proc, int dwCallbackInstance, int dwFlags);
 
@@ -46,10 +46,10 @@ namespace BELRORIA
 			public double x;
 			public Boolean iswhite;
 			
-			public KeyItem(double _x, Boolean b)
+			public KeyItem(double _x, Boolean _iswhite)
 			{
 				x = _x;
-				iswhite = b;
+				iswhite = _iswhite;
 			}
 		}
 
@@ -280,9 +280,8 @@ namespace BELRORIA
 
 		public void InitKeyboard()
 		{
-			double w2 = canvas.Height;
-			double w = 553;
-			double h = 380-21;
+			double white_h = 553;
+			double black_h = 380-21;
 			double white_w = 84;
 			double black_w = 56;
 			double offsetx = 0 - white_w*4;
@@ -322,21 +321,19 @@ namespace BELRORIA
 					if (item[keyindex].iswhite == false)
 					{
 						w_ = black_w;
-						h_ = h;
+						h_ = black_h;
 
 					}
 					else
 					{
 						w_ = white_w;
-						h_ = w;
+						h_ = white_h;
 
 					}
-					int scale = 1;
-
-					Canvas.SetLeft(kb, x*scale);
+					Canvas.SetLeft(kb, x);
 					Canvas.SetTop(kb, 0);
 
-					kb.Width = w_*scale;
+					kb.Width = w_;
 					kb.Height = h_;
 					canvas.Children.Add(kb);
 					keys.Add(kb);
@@ -399,11 +396,11 @@ namespace BELRORIA
 				p1.X = keyb.Width;
 				p1.Y = keyb.Height;
 
-				Point w = keyb.PointToScreen(p0);	//	Top-Left Point on Screen
-				Point h = keyb.PointToScreen(p1);   // Bottom-Right point on Screen
+				Point topleft = keyb.PointToScreen(p0);	//	Top-Left Point on Screen
+				Point bottomright = keyb.PointToScreen(p1);   // Bottom-Right point on Screen
 
-				if ((p.X >= w.X) && (p.Y >= w.Y) &&
-					(p.X < h.X) && (p.Y < h.Y))
+				if ((p.X >= topleft.X) && (p.Y >= topleft.Y) &&
+					(p.X < bottomright.X) && (p.Y < bottomright.Y))
 				{
 					if (!keyb.IsWhite())
 					{
@@ -424,7 +421,6 @@ namespace BELRORIA
 		public Boolean TouchDown(int id, Point p)
 		{
 			Boolean processed = false;
-			int cnt = touched.Count;
 			KeyboardButton e = SearchButton(p);
 			if (e != null)
 			{
@@ -450,7 +446,6 @@ namespace BELRORIA
 					break;
 				}
 			}
-			int cnt = touched.Count;
 			return processed;
 		}
 
