@@ -116,7 +116,6 @@ namespace BELRORIA
             
             instdata = new InstrumentData[MAX_INSTRUMENTS];
 
-                StylusMask = 0;
                 StylusMask = 0x01010019;
                 instdata[0].volume = 127;
                 instdata[0].velocity = 110;
@@ -128,7 +127,7 @@ namespace BELRORIA
                 instdata[1].octove = 4;
                 instdata[2].volume = 127;
                 instdata[2].velocity = 110;
-                instdata[2].programchange = 0x10;
+                instdata[2].programchange = 16;
                 instdata[2].octove = 4;
                 instdata[3].volume = 127;
                 instdata[3].velocity = 110;
@@ -148,7 +147,7 @@ namespace BELRORIA
                 instdata[6].octove = 4;
                 instdata[7].volume = 127;
                 instdata[7].velocity = 110;
-                instdata[7].programchange = 0x40;
+                instdata[7].programchange = 64;
                 instdata[7].octove = 4;
 
             _keyboard.SetHapticsId(0);
@@ -274,21 +273,19 @@ namespace BELRORIA
                 TOUCHINPUT input = targets[i];
 
                 Point position = new Point();
-                position.X = (double)(input.x / 100);
-                position.Y = (double)(input.y / 100);
-                Point adjust_pos = new Point();
-                adjust_pos = position; 
+                position.X = input.x / 100;
+                position.Y = input.y / 100;
                 if ((input.dwFlags & TOUCHEVENTF_DOWN) != 0)
                 {
-                    _keyboard.TouchDown(input.dwID, adjust_pos);
+                    _keyboard.TouchDown(input.dwID, position);
                 }
                 else if ((input.dwFlags & TOUCHEVENTF_UP) != 0)
                 {
-                    _keyboard.TouchUp(input.dwID, adjust_pos);
+                    _keyboard.TouchUp(input.dwID, position);
                 }
                 else if ((input.dwFlags & TOUCHEVENTF_MOVE) != 0)
                 {
-                    _keyboard.TouchMove(input.dwID, adjust_pos);
+                    _keyboard.TouchMove(input.dwID, position);
                 }
             }
 
@@ -313,10 +310,10 @@ namespace BELRORIA
                         width = rect.width;
                     }
                     else {
-                        int portrat_height = rect.width * 600 / 1024;
+                        int portrait_height = rect.width * 600 / 1024;
                         left = rect.left;
-                        top = rect.height - portrat_height;
-                        height = portrat_height;
+                        top = rect.height - portrait_height;
+                        height = portrait_height;
                         width = rect.width;
                     }
                 }
@@ -353,7 +350,6 @@ namespace BELRORIA
 
         private void toolBarBorder_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            WindowInteropHelper wnd_helper = new WindowInteropHelper(this);
             this.DragMove();
         }
 
